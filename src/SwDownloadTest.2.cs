@@ -218,14 +218,9 @@ namespace SwDownload
                 string message = "";
                 uint QMSLErrorCode = 0;
 
-                // The sleep fields are scaled by 1000 in place and never reset, so each call
-                // multiplies them again: a value of 5 becomes 5000 on the first call and 5000000
-                // on the second. Callers that run this test more than once per session must reload
-                // the seconds value before each run.
-                iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
-
-                phone.QPHONEMS_UploadEmmcUserParitionImage(sARMPRGFileName, sEmmcUserPartitionImage, (byte)bUseTrustedMode, (byte)bSkipGoToDownload, iSleepTimeToDOWNLOADmode, iSleepTimeToGOcommand, ref QMSLErrorCode);
+                // The sleep fields hold seconds and stay as the host set them; the phone takes
+                // milliseconds.
+                phone.QPHONEMS_UploadEmmcUserParitionImage(sARMPRGFileName, sEmmcUserPartitionImage, (byte)bUseTrustedMode, (byte)bSkipGoToDownload, iSleepTimeToDOWNLOADmode * 1000, iSleepTimeToGOcommand * 1000, ref QMSLErrorCode);
 
                 if (QMSLErrorCode == 0)
                 {
@@ -311,15 +306,11 @@ namespace SwDownload
                 string message = "";
                 uint QMSLErrorCode = 0;
 
-                // These fields are scaled by 1000 in place, the same as in the other upload tests,
-                // so every upload test run in one session compounds the factor; one run of any of
-                // them leaves the values in milliseconds for the next.
-                iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
-
+                // The sleep fields hold seconds, as in the other upload tests; the phone takes
+                // milliseconds.
                 phone.QPHONEMS_UploadNORImage(sARMPRGFileName, sMBNFileName, 
                         (byte)(int)SkipGoToDownload, (byte)(int)bDownloadReset,
-                        iSleepTimeToDOWNLOADmode, iSleepTimeToGOcommand, ref QMSLErrorCode);
+                        iSleepTimeToDOWNLOADmode * 1000, iSleepTimeToGOcommand * 1000, ref QMSLErrorCode);
                 if (QMSLErrorCode == 0)
                 {
                     UpdateDebugWindow("----------------------NOR Image Upload Completed-----------------------------");
@@ -437,15 +428,11 @@ namespace SwDownload
                 string message = "";
                 uint QMSLErrorCode = 0;
 
-                // These fields are shared with the other upload tests and multiplied in place, so
-                // the order in which those tests run decides the delay passed here; two earlier
-                // uploads turn 2 seconds into 2000000.
-                iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
-
+                // The sleep fields are shared with the other upload tests and hold seconds; the
+                // phone takes milliseconds.
                 phone.QPHONEMS_UploadEmmcUserParitionImageWithCDT(sARMPRGFileName, rawProgramFileName, patchFileName,
                                                                     eMMCPartitionImageFileName, (byte)bUseTrustedMode, 
-                                                                    iSleepTimeToDOWNLOADmode, iSleepTimeToGOcommand, ref QMSLErrorCode);
+                                                                    iSleepTimeToDOWNLOADmode * 1000, iSleepTimeToGOcommand * 1000, ref QMSLErrorCode);
                 if (QMSLErrorCode == 0)
                 {
                     UpdateDebugWindow("----------------------eMMC User Partition with CDT Upload Completed-----------------------------");
@@ -699,12 +686,10 @@ namespace SwDownload
                     if (panelNo.Length > 0)
                     {
                        
-                        // The message logged on success reads as a failure but reports the name
-                        // that was actually built. An empty DUT_INDEX leaves the name unchanged
-                        // and the run goes on.
+                        // An empty DUT_INDEX leaves the name unchanged and the run goes on.
                         fileName = fileName.Insert(fileName.IndexOf('.'), panelNo.ToString());
                         qcnFile = Path.Combine(dir, fileName);
-                        UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX): " + qcnFile);                        
+                        UpdateDebugWindow("Added the Panel (DUT_INDEX) to the file name: " + qcnFile);                        
                          
                     }
                     else
@@ -881,10 +866,17 @@ namespace SwDownload
                     return false;
                 }
 
-                // Here the panel number is inserted before the port, and the restore inserts the
-                // port before the panel. With port 3 and panel 2 this backup writes "cal23.qcn"
-                // while the restore looks for "cal32.qcn". Keep the two orders matched when both
-                // options are used.
+                // The port number goes in first, then the panel number, as in the restore, so with
+                // port 3 and panel 2 both use "cal32.qcn". Keep the two orders matched.
+                if (addPortNumToFile == SelectOption.Yes)
+                {
+                    string dir = Path.GetDirectoryName(targetFileLocation);
+                    string fileName = Path.GetFileName(targetFileLocation);
+
+                    fileName = fileName.Insert(fileName.IndexOf('.'), iPortNumber.ToString());
+                    targetFileLocation = Path.Combine(dir, fileName);
+                }
+
                 if (addPanelNumber == SelectOption.Yes)
                 {
                     string dir = Path.GetDirectoryName(targetFileLocation);
@@ -895,21 +887,12 @@ namespace SwDownload
                     {
                         fileName = fileName.Insert(fileName.IndexOf('.'), panelNo.ToString());
                         targetFileLocation = Path.Combine(dir, fileName);
-                        UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX): " + targetFileLocation);
+                        UpdateDebugWindow("Added the Panel (DUT_INDEX) to the file name: " + targetFileLocation);
                     }
                     else
                     {
                         UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX)");
                     }
-                }
-
-                if (addPortNumToFile == SelectOption.Yes)
-                {
-                    string dir = Path.GetDirectoryName(targetFileLocation);
-                    string fileName = Path.GetFileName(targetFileLocation);
-
-                    fileName = fileName.Insert(fileName.IndexOf('.'), iPortNumber.ToString());
-                    targetFileLocation = Path.Combine(dir, fileName);
                 }
 
                 if (addSnToFile == SelectOption.Yes)
