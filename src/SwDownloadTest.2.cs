@@ -402,10 +402,6 @@ namespace SwDownload
                 dirPath = Path.GetDirectoryName(patchFileName);
                 if (dirPath.Length == 0)
                 {
-                    // The build folder is combined twice. Because the first result is already
-                    // rooted, the second Combine returns it unchanged, so the path holds the
-                    // folder only once.
-                    patchFileName = Path.Combine(buildFolder, patchFileName);
                     patchFileName = Path.Combine(buildFolder, patchFileName);
 
                     if (!File.Exists(patchFileName))

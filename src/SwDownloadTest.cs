@@ -803,9 +803,9 @@ namespace SwDownload
                 using (FileStream inFile = File.OpenRead(imageFile))
                 {
                     FileInfo imageFileInfo = new FileInfo(imageFile);
-                    // The expected length is computed as a UInt32 product, so a request of 4 GiB
-                    // or more wraps around. For example, 8388608 sectors of 512 bytes wraps to 0.
-                    if (imageFileInfo.Length != sectorSizeInBytes * numPartitionSectors)
+                    // The expected length is computed in 64 bits, so a request of 4 GiB or more
+                    // does not wrap around.
+                    if (imageFileInfo.Length != (long)sectorSizeInBytes * numPartitionSectors)
                     {
                         throw new Exception("empty section file size is not correct");
                     }
